@@ -58,7 +58,7 @@ namespace Calmelia.Velbelix.Agent
             return Convert.ToDouble(data[key], CultureInfo.InvariantCulture);
         }
 
-        public static bool GetBoolean(Dictionary<string, object> data, string key, bool defaultValue)
+        public static bool GetBoolean(Dictionary<string, object> data, string key, bool defaultValue = false)
         {
             if (data == null || !data.ContainsKey(key) || data[key] == null)
             {
@@ -111,7 +111,7 @@ namespace Calmelia.Velbelix.Agent
             return value;
         }
 
-        public static Dictionary<string, object> GetObject(Dictionary<string, object> data, string key, Dictionary<string, object> defaultValue)
+        public static Dictionary<string, object> GetObject(Dictionary<string, object> data, string key, Dictionary<string, object> defaultValue = null)
         {
             if (data == null || !data.ContainsKey(key) || data[key] == null)
             {

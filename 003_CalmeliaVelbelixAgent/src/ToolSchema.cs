@@ -86,7 +86,7 @@ namespace Calmelia.Velbelix.Agent
         /// The minimum is exclusive, so a minimum of 0 forbids 0 itself and admits only positive
         /// numbers.
         /// </summary>
-        public static Dictionary<string, object> Number(string description, double? minimum)
+        public static Dictionary<string, object> Number(string description, double? minimum = null)
         {
             Dictionary<string, object> schema = new Dictionary<string, object>
             {
@@ -105,7 +105,7 @@ namespace Calmelia.Velbelix.Agent
         /// Unlike Number, both integer bounds are inclusive. For example, minimum 1 and maximum 10
         /// allow both 1 and 10.
         /// </summary>
-        public static Dictionary<string, object> Integer(string description, int? minimum, int? maximum)
+        public static Dictionary<string, object> Integer(string description, int? minimum = null, int? maximum = null)
         {
             Dictionary<string, object> schema = new Dictionary<string, object>
             {
