@@ -135,14 +135,13 @@ namespace Calmelia.Velbelix.AutoCAD.Bridge
 
         private void ServeOneRequest()
         {
-            // A fresh single-instance stream per request; CurrentUserOnly limits clients to the
-            // same user account.
+            // A fresh single-instance stream per request (net48 has no CurrentUserOnly option).
             using (NamedPipeServerStream serverStream = new NamedPipeServerStream(
                 pipeName,
                 PipeDirection.InOut,
                 1,
                 PipeTransmissionMode.Byte,
-                PipeOptions.CurrentUserOnly))
+                PipeOptions.None))
             {
                 AutoCADBridgeDiagnostics.Write("pipe server waiting: " + pipeName);
                 serverStream.WaitForConnection();

@@ -20,7 +20,7 @@ namespace Calmelia.Velbelix.AutoCAD.Bridge
             {
                 AutoCADBridgeDiagnostics.Write(StartBridge());
             }
-            catch (Exception exception)
+            catch (System.Exception exception)
             {
                 AutoCADBridgeDiagnostics.WriteException("plugin Initialize failed", exception);
                 // Rethrown after logging so AutoCAD sees the failed load.

@@ -57,7 +57,7 @@ namespace Calmelia.Velbelix.Agent
         {
             // Parameters are parsed and checked by the reader before the controller runs, and the
             // result is passed back so the agent can continue.
-            FeatureToolResult result = Controller.ChamferFeature(FeatureToolParameterReader.ReadChamferFeature(parameters));
+            string result = Controller.ChamferFeature(FeatureToolParameterReader.ReadChamferFeature(parameters));
             return AgentResult.Continue(result);
         }
     }

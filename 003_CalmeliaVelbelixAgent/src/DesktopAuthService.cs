@@ -116,7 +116,7 @@ namespace Calmelia.Velbelix.Agent
                 { "isLoggedIn", isLoggedIn },
                 { "user", PublicUser(user) },
                 { "permissions", GetStrings(user, "permissions") },
-                { "authBaseUrl", "https://account-service.example:10001" }
+                { "authBaseUrl", new DesktopUsageService().GetAuthBaseUrl("https://account-service.example:10001") }
             });
         }
 
@@ -420,7 +420,7 @@ namespace Calmelia.Velbelix.Agent
             // This sets TLS 1.2 process-wide, for every request in the app and not just this one.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             var request = (HttpWebRequest)WebRequest.Create(
-                "https://account-service.example:10001".TrimEnd('/') + path);
+                new DesktopUsageService().GetAuthBaseUrl("https://account-service.example:10001") + path);
             request.Method = method;
             request.Accept = "application/json";
             request.Timeout = 20000;

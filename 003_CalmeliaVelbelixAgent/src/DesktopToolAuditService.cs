@@ -36,7 +36,7 @@ namespace Calmelia.Velbelix.Agent
                     { "turnId", turnId ?? string.Empty }
                 });
                 var data = Encoding.UTF8.GetBytes(payload);
-                var request = (HttpWebRequest)WebRequest.Create("https://gateway.example:10001/api/v1/audit/tool-executions");
+                var request = (HttpWebRequest)WebRequest.Create(new DesktopUsageService().GetAuthBaseUrl("https://gateway.example:10001") + "/api/v1/audit/tool-executions");
                 request.Method = "POST";
                 request.ContentType = "application/json";
                 request.Accept = "application/json";

@@ -80,7 +80,7 @@ namespace Calmelia.Velbelix.Agent
             return request;
         }
 
-        private string GetAuthBaseUrl()
+        internal string GetAuthBaseUrl(string defaultAuthBaseUrl = DefaultAuthBaseUrl)
         {
             // The local file fully replaces the shared one when it has any keys; the two are not
             // merged key by key.
@@ -94,7 +94,7 @@ namespace Calmelia.Velbelix.Agent
             if (string.IsNullOrWhiteSpace(baseUrl))
             {
                 // A missing or blank AuthBaseUrl falls back to the built-in default.
-                baseUrl = DefaultAuthBaseUrl;
+                baseUrl = defaultAuthBaseUrl;
             }
 
             return baseUrl.Trim().TrimEnd('/');

@@ -41,7 +41,7 @@ namespace Calmelia.Velbelix.Agent
         {
             // Reading and checking the parameters happens before any call into SolidWorks, so bad
             // input fails before the model is changed.
-            ExtrudeFeatureParameters extrudeParameters = FeatureToolParameterReader.ReadExtrudeFeature(parameters);
+            SolidWorksExtrudeFeatureParameters extrudeParameters = FeatureToolParameterReader.ReadExtrudeFeature(parameters);
             string message = Controller.ExtrudeFeature(extrudeParameters);
             return AgentResult.Continue(message);
         }

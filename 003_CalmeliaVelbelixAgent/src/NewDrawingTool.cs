@@ -23,9 +23,8 @@ namespace Calmelia.Velbelix.Agent
 
         public override AgentResult Execute(System.Collections.Generic.Dictionary<string, object> parameters)
         {
-            // templatePath is read with no default argument; the schema says an empty value uses
-            // acad.dwt.
-            return AgentResult.Continue(Controller.NewDrawing(ToolParameterReader.GetString(parameters, "templatePath")));
+            // templatePath is optional; an empty value uses acad.dwt.
+            return AgentResult.Continue(Controller.NewDrawing(ToolParameterReader.GetString(parameters, "templatePath", string.Empty)));
         }
     }
 }

@@ -57,7 +57,7 @@ namespace Calmelia.Velbelix.Agent
 
         public override AgentResult Execute(Dictionary<string, object> parameters)
         {
-            SolidWorksSimplifiedSpurGearRequest request = FeatureToolParameterReader.ReadSimplifiedSpurGearFeature(parameters);
+            SolidWorksSimplifiedSpurGearFeatureParameters request = FeatureToolParameterReader.ReadSimplifiedSpurGearFeature(parameters);
             return AgentResult.Continue(Controller.SimplifiedSpurGearFeature(request));
         }
     }

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows.Forms;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
-using Calmelia.Velbelix.UpdateCore;
 
 namespace Calmelia.Velbelix.Agent
 {

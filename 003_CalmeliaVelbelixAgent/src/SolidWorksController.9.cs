@@ -238,7 +238,7 @@ namespace Calmelia.Velbelix.Agent
         /// </summary>
         private static string ToParameterValue(SolidWorksSketchArcDirection direction)
         {
-            return direction == SolidWorksSketchArcDirection.CounterClockwise
+            return direction == SolidWorksSketchArcDirection.Counterclockwise
                 ? "counterclockwise"
                 : direction == SolidWorksSketchArcDirection.Clockwise ? "clockwise" : "unknown";
         }
@@ -526,6 +526,11 @@ namespace Calmelia.Velbelix.Agent
             }
             catch (InvalidOperationException)
             {
+                return null;
+            }
+            catch (NotImplementedException)
+            {
+                // Mono has no active-object table, so there is no running instance to attach to.
                 return null;
             }
         }

@@ -8,13 +8,13 @@ namespace Calmelia.Velbelix.Agent
         UpToSurface,
         OffsetFromSurface,
         MidPlane,
-        UpToNextBody,
+        UpToNext,
         UpToModifiedReference,
     }
 
     internal enum SolidWorksExtrudeOperation
     {
-        BossBase,
+        Boss,
         Cut,
         Surface,
         Thicken,
@@ -22,8 +22,9 @@ namespace Calmelia.Velbelix.Agent
 
     internal enum SolidWorksExtrudeTarget
     {
-        Feature,
-        EmptySketches,
+        CurrentSketch,
+        CurrentSelection,
+        SketchName,
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ namespace Calmelia.Velbelix.Agent
 {
     internal enum SolidWorksHoleWizardFit
     {
+        Default,
         Close,
         Normal,
         Loose,
@@ -9,23 +10,21 @@ namespace Calmelia.Velbelix.Agent
 
     internal enum SolidWorksHoleWizardHeadClearanceType
     {
-        None,
-        Head,
-        Socket,
+        IncreasedCountersink,
+        AddToCounterbore,
     }
 
     internal enum SolidWorksHoleWizardCosmeticThreadType
     {
         None,
-        Simple,
-        Detailed,
+        WithCallout,
+        WithoutCallout,
     }
 
     internal enum SolidWorksHoleWizardTapType
     {
-        Blind,
-        Tapered,
-        UnifiedThread,
+        Plug,
+        Bottom,
     }
 
     /// <summary>

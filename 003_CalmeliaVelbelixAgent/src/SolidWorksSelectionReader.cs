@@ -375,7 +375,7 @@ namespace Calmelia.Velbelix.Agent
         {
             try
             {
-                string selectByName;
+                string selectByName = null;
                 string objectTypeName;
                 int selectType;
                 double pointX;

@@ -141,13 +141,13 @@ namespace Calmelia.Velbelix.Agent
             }
         }
 
-        private static object GetMessageValue(Dictionary<string, object> message, string key)
+        internal static object GetMessageValue(Dictionary<string, object> message, string key)
         {
             object value;
             return message.TryGetValue(key, out value) ? value : null;
         }
 
-        private static object[] GetMessageArguments(Dictionary<string, object> message)
+        internal static object[] GetMessageArguments(Dictionary<string, object> message)
         {
             object value = GetMessageValue(message, "args");
             if (value == null)
@@ -171,7 +171,7 @@ namespace Calmelia.Velbelix.Agent
             return new[] { value };
         }
 
-        private static string GetArgumentString(object[] arguments, int index)
+        internal static string GetArgumentString(object[] arguments, int index)
         {
             if (arguments == null || index < 0 || index >= arguments.Length || arguments[index] == null)
             {

@@ -381,7 +381,7 @@ internal sealed class UpdateManager : IDisposable {
     }
 
     private static async Task<string> GetJsonAsync(string path, int timeout, CancellationToken cancellationToken) {
-        var request = CreateRequest("https://updates.example:10001".TrimEnd('/') + path, timeout);
+        var request = CreateRequest(new DesktopUsageService().GetAuthBaseUrl("https://updates.example:10001") + path, timeout);
         request.AllowAutoRedirect = false;
         // Cancelling aborts the HTTP request, so a pending GetResponseAsync or read ends instead
         // of waiting for the timeout.
