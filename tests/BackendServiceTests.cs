@@ -5,7 +5,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using Autodesk.AutoCAD.StandIn.Host;
 using Calmelia.Velbelix.Agent;
 using Calmelia.Velbelix.Backend;
 using Xunit;
@@ -65,6 +67,52 @@ namespace Calmelia.Velbelix.Tests
         }
 
         [Fact]
+        public void ModelListReachesTheChatModelOptions()
+        {
+            auth.LoginJson("dee@example.com", "pw", "bench");
+            bool loaded;
+            object[] profiles = new DesktopModelProfileService().GetUserModelOptions(out loaded);
+            var llm = NewChat();
+            llm.SyncUserModelProfiles(profiles);
+            Assert.True(loaded);
+            Assert.Equal(new[] { "deepseek-v4-flash", "doubao-seed-2.0-pro" }, llm.GetModelOptions().Cast<Dictionary<string, object>>().Select(o => o["id"]));
+        }
+
+        [Theory]
+        [InlineData("Start a SolidWorks part\nensure_solidworks_session {}\nnew_part {}", "new_part", "message: Created a new part document.")]
+        [InlineData("Draw a circle in AutoCAD\ndraw_circle {\"center\":{\"x\":0,\"y\":0},\"radius\":5}", "draw_circle", "message: Created circle")]
+        public async Task ChatTurnRunsTheToolTheModelCallsAndReportsIt(string text, string tool, string reported)
+        {
+            SignInPaid("eve@example.com");
+            AutoCADHost host = AutoCADHost.Start(AutoCADHost.DefaultPluginPath(), null);
+            try
+            {
+                LlmCommandResult result = await NewChat().ProcessAsync(text, "chat-1", "turn-1", "");
+                Assert.StartsWith("Tool results:", result.Reply);
+                Assert.Contains(reported, result.Reply);
+            }
+            finally
+            {
+                host.Stop();
+            }
+            Assert.Equal(tool, server.AuditRecords.Last()["toolName"]);
+            Assert.Contains("\"requests\":2", new DesktopUsageService().GetUsageQuotaJson());
+        }
+
+        [Fact]
+        public async Task ChatTurnCanBeCancelledAndImagesArePreprocessed()
+        {
+            SignInPaid("fay@example.com");
+            var llm = NewChat();
+            llm.ModelRequestStarted += llm.CancelCurrentOperation;
+            await Assert.ThrowsAsync<OperationCanceledException>(() => llm.ProcessAsync("Hello"));
+            llm.ModelRequestStarted -= llm.CancelCurrentOperation;
+            var image = new LlmImageAttachment { ObjectKey = "data:image/png;base64,iVBORw0KGgo=", FileName = "plan.png", MimeType = "image/png", SizeBytes = 8 };
+            LlmCommandResult result = await llm.ProcessAsync("What is on this plan?", "chat-2", "turn-1", "", new[] { image });
+            Assert.Contains("plan.png (image/png, 8 bytes, inline, 8 bytes decoded)", result.Reply);
+        }
+
+        [Fact]
         public void ToolRunIsAudited()
         {
             auth.LoginJson("cy@example.com", "pw", "bench");
@@ -95,6 +143,19 @@ namespace Calmelia.Velbelix.Tests
                 Assert.Equal(decision, result["decision"]);
                 Assert.Equal(errorCode, result["errorCode"]);
             }
+        }
+
+        private void SignInPaid(string email)
+        {
+            auth.LoginJson(email, "pw", "bench");
+            server.AccountPaid = true;
+            auth.EnsureAccountCanExecute();
+        }
+
+        private static LlmCommandService NewChat()
+        {
+            var autoCAD = new AutoCADAgent(new AutoCADBridgeController(new AutoCADBridgeClient(new NamedPipeAutoCADBridgeTransport())));
+            return new LlmCommandService(new SolidWorksAgent(new SolidWorksController()), autoCAD, () => string.Empty);
         }
 
         private static Dictionary<string, object> Parse(string json)

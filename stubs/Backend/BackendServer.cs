@@ -185,7 +185,7 @@ namespace Calmelia.Velbelix.Backend
             {
                 reply.Append("Tool results:");
                 foreach (var message in messages.AsEnumerable().Reverse().TakeWhile(m => Get(m, "role") == "tool").Reverse())
-                    reply.Append("\n- " + Get(message, "content"));
+                    reply.Append("\n- " + Get(message, "content").Replace("\n", "; "));
             }
             else
             {

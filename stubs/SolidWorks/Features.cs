@@ -574,7 +574,10 @@ namespace SolidWorks.Interop.sldworks
                 feature.Body = body;
                 feature.Volume += copy.Volume;
                 body.Volume += copy.Volume;
-                body.Grow(feature.Faces.Where(f => f.Body == body));
+                if (copy.Volume > 0)
+                {
+                    body.Grow(feature.Faces.Where(f => f.Body == body));
+                }
             }
 
             return copies.Count > 0;
@@ -653,6 +656,11 @@ namespace SolidWorks.Interop.sldworks
                 var plane = PlaneOf(target.Item);
                 double[] at = target.Point != null && target.Point.Any(c => c != 0) ? target.Point : (target.Item as FaceImpl)?.Point ?? plane.O;
                 double[] down = V.Mul(plane.N, revDir ? 1 : -1);
+                if (Reach(new Frame(at, Perpendicular(down), V.Cross(down, Perpendicular(down))), 1) <= 0)
+                {
+                    down = V.Mul(down, -1);
+                }
+
                 var frame = new Frame(at, Perpendicular(down), V.Cross(down, Perpendicular(down)));
                 double reach = Reach(frame, 1);
                 double holeDepth = depth > 0 ? depth : reach > 0 ? reach : 2 * r;

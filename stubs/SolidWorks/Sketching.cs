@@ -199,7 +199,9 @@ namespace SolidWorks.Interop.sldworks
                 Value = value;
                 if (Target.Kind == 0 && Kind == 0 && Target.GetLength() > 0)
                 {
-                    Target.P[1] = V.Add(Target.P[0], V.Mul(V.Norm(V.Sub(Target.P[1], Target.P[0])), value));
+                    // The moved end takes the segment ends that met it along, so closed outlines stay closed.
+                    double[] from = Target.P[1], to = V.Add(Target.P[0], V.Mul(V.Norm(V.Sub(Target.P[1], Target.P[0])), value));
+                    Target.Sketch.Segs.ForEach(s => s.P = s.P.Select(p => V.Dist(p, from) < 1e-9 ? to : p).ToArray());
                 }
                 else if (Target.Kind == 1 && Target.Radius > 0)
                 {
@@ -327,7 +329,7 @@ namespace SolidWorks.Interop.sldworks
             }
 
             double r = Math.Sqrt((xp - xc) * (xp - xc) + (yp - yc) * (yp - yc)), a0 = Math.Atan2(yp - yc, xp - xc);
-            if (!inscribed)
+            if (inscribed)
             {
                 r /= Math.Cos(Math.PI / sides);
                 a0 += Math.PI / sides;
