@@ -347,6 +347,7 @@ namespace SolidWorks.Interop.sldworks
             }
 
             double sign = (cut ? -1 : 1) * (reverse ? -1 : 1);
+            sign = cut && Reach(sketch.Frame, sign) <= 0 ? -sign : sign;
             bool toBody = end1 != (int)swEndConditions_e.swEndCondBlind && end1 != (int)swEndConditions_e.swEndCondMidPlane;
             double length = toBody && Reach(sketch.Frame, sign) > 0 ? Reach(sketch.Frame, sign) : depth1;
             double z0 = end1 == (int)swEndConditions_e.swEndCondMidPlane ? -depth1 / 2 : singleDirection ? 0 : -sign * depth2;
@@ -574,7 +575,7 @@ namespace SolidWorks.Interop.sldworks
                 feature.Body = body;
                 feature.Volume += copy.Volume;
                 body.Volume += copy.Volume;
-                if (copy.Volume > 0)
+                if (copy.Volume > 0 || body != copy.Body)
                 {
                     body.Grow(feature.Faces.Where(f => f.Body == body));
                 }
@@ -666,9 +667,10 @@ namespace SolidWorks.Interop.sldworks
                 double holeDepth = depth > 0 ? depth : reach > 0 ? reach : 2 * r;
                 var body = TargetBody(feature, true, true, V.Box(new[] { V.Sub(at, new[] { r, r, r }), V.Add(V.Add(at, V.Mul(down, holeDepth)), new[] { r, r, r }) }));
                 double[] bottom = V.Add(at, V.Mul(down, holeDepth));
-                var wall = AddFace(body, feature, "cylinder", 2 * Math.PI * r * holeDepth, new[] { at, bottom }.SelectMany(p => V.Corners(V.Sub(p, new[] { r, r, r }), V.Add(p, new[] { r, r, r }))));
+                IEnumerable<double[]> Rim(double z) => Enumerable.Range(0, 32).Select(i => frame.ToModel(r * Math.Cos(Math.PI * i / 16), r * Math.Sin(Math.PI * i / 16), z));
+                var wall = AddFace(body, feature, "cylinder", 2 * Math.PI * r * holeDepth, Rim(0).Concat(Rim(holeDepth)));
                 AddCircle(body, feature, at, down, r, frame.U, 2 * Math.PI, wall, target.Item as FaceImpl);
-                var tip = depth > 0 && holeDepth < reach ? AddFace(body, feature, "cone", Math.PI * r * r / Math.Cos(Math.PI * 59 / 180), V.Corners(V.Sub(bottom, new[] { r, r, r }), V.Add(bottom, new[] { r, r, r }))) : null;
+                var tip = depth > 0 && holeDepth < reach ? AddFace(body, feature, "cone", Math.PI * r * r / Math.Cos(Math.PI * 59 / 180), Rim(holeDepth).Concat(new[] { V.Add(bottom, V.Mul(down, r * 0.6)) })) : null;
                 AddCircle(body, feature, bottom, down, r, frame.U, 2 * Math.PI, wall, tip);
                 double removed = Math.Min(body.Volume, Math.PI * r * r * holeDepth);
                 feature.Volume -= removed;

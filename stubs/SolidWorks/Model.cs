@@ -171,7 +171,10 @@ namespace SolidWorks.Interop.sldworks
             AddFeature("Origin", "OriginProfileFeature");
         }
 
-        internal string NextName(string prefix) => prefix + (counters[prefix] = (counters.TryGetValue(prefix, out int n) ? n : 0) + 1);
+        internal string NextName(string prefix) => Next(counters, prefix);
+
+        /// <summary>SolidWorks-style names: the prefix and a running number per prefix (Sketch1, Boss-Extrude2).</summary>
+        internal static string Next(Dictionary<string, int> counters, string prefix) => prefix + (counters[prefix] = (counters.TryGetValue(prefix, out int n) ? n : 0) + 1);
 
         internal Feat AddFeature(string name, string type)
         {

@@ -23,7 +23,7 @@ namespace SolidWorks.Interop.sldworks
             Frame = frame;
         }
 
-        internal string NextName(string prefix) => prefix + (counters[prefix] = (counters.TryGetValue(prefix, out int n) ? n : 0) + 1);
+        internal string NextName(string prefix) => PartDocument.Next(counters, prefix);
         public object GetSketchSegments() => Segs.Cast<object>().ToArray();
 
         public object GetSketchPoints2() => Segs.SelectMany(s => s.Kind == 3 ? new[] { s.P[0], s.P[s.P.Length - 1] } : s.P)
