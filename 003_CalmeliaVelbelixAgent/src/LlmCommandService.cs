@@ -892,7 +892,7 @@ namespace Calmelia.Velbelix.Agent
             int maxToolCallRounds = configuredMaxToolCallRounds > 0 ? configuredMaxToolCallRounds : UnlimitedToolCallRounds;
             bool serverBackedModel = IsServerBackedModel(config, model);
             string modelUserText = ComposeUserTextWithVisionPreprocess(config, userText, imageAttachments, conversationId, turnId);
-            string systemPrompt = GetSystemPrompt(EnsureChatToolsetName(modelUserText));
+            string systemPrompt = GetSystemPrompt(EnsureChatToolsetName(userText));
             IList<object> requestMessages = conversation.CreateTurnMessages(systemPrompt, modelUserText);
             // Stays null in this method, so the ServerHistoryRequest helpers all do nothing here
             // and every round sends the full message list.
@@ -949,9 +949,10 @@ namespace Calmelia.Velbelix.Agent
                     PublishConversationMessage(ToHistoryEvent(toolMessage, turnId));
 
                     // A tool that asks to exit ends the turn at once; tool calls still waiting in
-                    // the same response are not run and get no tool message.
+                    // the same response are not run and get a placeholder tool message.
                     if (lastResult.ShouldExit)
                     {
+                        AddNotRunToolMessages(requestMessages, response.ToolCalls, toolCall, turnId);
                         requestMessages.Add(BuildAssistantMessage("Closing window.", new object[0]));
                         conversation.CommitTurnMessages(requestMessages);
                         return new LlmCommandResult("Closing window.", lastResult, lastTokenUsage);
@@ -969,6 +970,21 @@ namespace Calmelia.Velbelix.Agent
             requestMessages.Add(BuildAssistantMessage(finalSummary, new object[0]));
             conversation.CommitTurnMessages(requestMessages);
             return new LlmCommandResult(finalSummary, string.IsNullOrWhiteSpace(lastResult.Message) ? AgentResult.Continue(finalSummary) : lastResult, lastTokenUsage);
+        }
+
+        private void AddNotRunToolMessages(IList<object> requestMessages, IList<ToolCall> toolCalls, ToolCall lastExecuted, string turnId)
+        {
+            for (int i = toolCalls.IndexOf(lastExecuted) + 1; i < toolCalls.Count; i++)
+            {
+                Dictionary<string, object> toolMessage = new Dictionary<string, object>
+                {
+                    { "role", "tool" },
+                    { "tool_call_id", toolCalls[i].Id },
+                    { "content", "Not run: an earlier tool call ended the turn." }
+                };
+                requestMessages.Add(toolMessage);
+                PublishConversationMessage(ToHistoryEvent(toolMessage, turnId));
+            }
         }
 
         private string ComposeUserTextWithVisionPreprocess(
@@ -1458,7 +1474,7 @@ namespace Calmelia.Velbelix.Agent
             Dictionary<string, object> body = new Dictionary<string, object>
             {
                 { "model", model },
-                { "messages", GetRequestMessages(messages, serverHistory) },
+                { "messages", AttachImagesToLastUserMessage(GetRequestMessages(messages, serverHistory), imageAttachments) },
                 { "stream", true },
                 { "max_tokens", maxTokens }
             };
@@ -1508,6 +1524,64 @@ namespace Calmelia.Velbelix.Agent
                 }
             }
             return body;
+        }
+
+        private static IList<object> AttachImagesToLastUserMessage(IList<object> messages, IList<LlmImageAttachment> imageAttachments)
+        {
+            if (messages == null || imageAttachments == null || imageAttachments.Count == 0)
+            {
+                return messages;
+            }
+
+            List<object> parts = new List<object>();
+            for (int i = 0; i < imageAttachments.Count; i++)
+            {
+                LlmImageAttachment attachment = imageAttachments[i];
+                if (attachment == null)
+                {
+                    continue;
+                }
+                string url = string.Empty;
+                if (!string.IsNullOrWhiteSpace(attachment.ObjectKey) && attachment.ObjectKey.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase))
+                {
+                    url = attachment.ObjectKey.Trim();
+                }
+                else if (!string.IsNullOrWhiteSpace(attachment.FilePath) && File.Exists(attachment.FilePath))
+                {
+                    url = "data:" + (attachment.MimeType ?? string.Empty) + ";base64," + Convert.ToBase64String(File.ReadAllBytes(attachment.FilePath));
+                }
+                if (url.Length > 0)
+                {
+                    parts.Add(new Dictionary<string, object>
+                    {
+                        { "type", "image_url" },
+                        { "image_url", new Dictionary<string, object> { { "url", url } } }
+                    });
+                }
+            }
+            if (parts.Count == 0)
+            {
+                return messages;
+            }
+
+            List<object> result = new List<object>(messages);
+            for (int i = result.Count - 1; i >= 0; i--)
+            {
+                Dictionary<string, object> message = result[i] as Dictionary<string, object>;
+                if (message != null && string.Equals(GetMessageString(message, "role"), "user", StringComparison.OrdinalIgnoreCase))
+                {
+                    Dictionary<string, object> copy = new Dictionary<string, object>(message);
+                    List<object> content = new List<object>
+                    {
+                        new Dictionary<string, object> { { "type", "text" }, { "text", GetMessageString(message, "content") } }
+                    };
+                    content.AddRange(parts);
+                    copy["content"] = content.ToArray();
+                    result[i] = copy;
+                    break;
+                }
+            }
+            return result;
         }
 
         private static object[] BuildImageMetadata(IList<LlmImageAttachment> imageAttachments)
