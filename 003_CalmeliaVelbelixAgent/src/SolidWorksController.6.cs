@@ -138,6 +138,7 @@ namespace Calmelia.Velbelix.Agent
             double cornerRadiusMillimeters)
         {
             var corners = new List<RoundedPolygonCorner>(vertices.Count);
+            var tangentDistances = new List<double>(vertices.Count);
             for (int index = 0; index < vertices.Count; index++)
             {
                 SolidWorksSketchPoint previous = vertices[(index + vertices.Count - 1) % vertices.Count];
@@ -163,12 +164,14 @@ namespace Calmelia.Velbelix.Agent
                 // longer than 2.
                 double tangentDistance = cornerRadiusMillimeters / Math.Tan(halfInteriorAngle);
                 // Both neighbouring edges are checked against this corner's own tangent distance
-                // only; two corners sharing one short edge can each pass while their tangent
-                // points overlap on that edge.
+                // here; the combined tangent distances of two corners sharing one edge are checked
+                // once all corners are known.
                 if (tangentDistance <= 0.0 || tangentDistance >= previousEdgeLength || tangentDistance >= nextEdgeLength)
                 {
                     throw new ArgumentException("cornerRadius is too large for the rounded polygon edge lengths.");
                 }
+
+                tangentDistances.Add(tangentDistance);
 
                 // The sum of the two unit directions bisects the corner, so the arc centre sits on
                 // the bisector at r / sin(half-angle) from the vertex. Example: radius 2 on a 90°
@@ -181,6 +184,15 @@ namespace Calmelia.Velbelix.Agent
                     OutgoingTangent = Add2D(current, Scale2D(nextDirection, tangentDistance)),
                     Center = Add2D(current, Scale2D(centerDirection, centerDistance))
                 });
+            }
+
+            for (int index = 0; index < vertices.Count; index++)
+            {
+                int nextIndex = (index + 1) % vertices.Count;
+                if (tangentDistances[index] + tangentDistances[nextIndex] > Distance(vertices[index], vertices[nextIndex]) + 0.000001)
+                {
+                    throw new ArgumentException("cornerRadius is too large for the rounded polygon edge lengths.");
+                }
             }
 
             return corners;
