@@ -601,12 +601,16 @@ namespace Calmelia.Velbelix.Agent {
 
             SetConstructionGeometry(polygon, parameters.Construction);
             doc.GraphicsRedraw2();
-            // Side length and apothem are derived from the radius passed to CreatePolygon. For
-            // example, radius 10 with 6 sides gives side 10, apothem about 8.66, area about
+            // Side length and apothem are derived from the radius passed to CreatePolygon. With
+            // the inscribed flag the radius is the apothem, otherwise it reaches a vertex. For
+            // example, vertex radius 10 with 6 sides gives side 10, apothem about 8.66, area about
             // 259.808 and perimeter 60. Sides must be non-zero here, or PI / Sides divides by
             // zero.
-            double sideLength = 2.0 * parameters.RadiusMillimeters * Math.Sin(Math.PI / parameters.Sides);
-            double apothem = parameters.RadiusMillimeters * Math.Cos(Math.PI / parameters.Sides);
+            double circumradius = parameters.Inscribed
+                ? parameters.RadiusMillimeters / Math.Cos(Math.PI / parameters.Sides)
+                : parameters.RadiusMillimeters;
+            double sideLength = 2.0 * circumradius * Math.Sin(Math.PI / parameters.Sides);
+            double apothem = circumradius * Math.Cos(Math.PI / parameters.Sides);
             return string.Format(
                 System.Globalization.CultureInfo.InvariantCulture,
                 "Sketch polygon created; sides={0}; radius={1:0.###} mm; sideLength={2:0.###} mm; area={3:0.###} mm^2; perimeter={4:0.###} mm.",
