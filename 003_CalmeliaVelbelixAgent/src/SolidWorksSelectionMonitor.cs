@@ -136,14 +136,19 @@ namespace Calmelia.Velbelix.Agent
 
             // Does not join when Dispose runs on the worker itself (for example from a handler),
             // since that would wait on its own thread; otherwise it waits at most 1 second.
+            var workerFinished = threadToJoin == null;
             if (threadToJoin != null &&
                 !ReferenceEquals(Thread.CurrentThread, threadToJoin))
             {
-                threadToJoin.Join(1000);
+                workerFinished = threadToJoin.Join(1000);
             }
 
-            refreshSignal.Dispose();
-            stopSignal.Dispose();
+            // The events are released only once the worker has exited and can no longer wait on them.
+            if (workerFinished)
+            {
+                refreshSignal.Dispose();
+                stopSignal.Dispose();
+            }
         }
 
         private void Run()
