@@ -284,9 +284,9 @@ internal sealed class UpdateManager : IDisposable {
             return;
         }
         var existing = File.Exists(partialPath) ? new FileInfo(partialPath).Length : 0L;
-        // A partial file larger than the expected size cannot be a prefix of the installer, so it
-        // is discarded.
-        if (existing > package.SizeBytes) { File.Delete(partialPath); existing = 0; }
+        // A partial file at or above the expected size leaves no bytes to resume, or cannot be a
+        // prefix of the installer, so it is discarded.
+        if (existing >= package.SizeBytes) { File.Delete(partialPath); existing = 0; }
         // Only the bytes still missing are required, plus 64 MiB of headroom. For example, a 200
         // MiB package with 150 MiB on disk needs 50 + 64 = 114 MiB free.
         EnsureDiskSpace(directory, Math.Max(0L, package.SizeBytes - existing));
