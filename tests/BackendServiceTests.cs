@@ -79,15 +79,17 @@ namespace Calmelia.Velbelix.Tests
         }
 
         [Theory]
-        [InlineData("Start a SolidWorks part\nensure_solidworks_session {}\nnew_part {}", "new_part", "message: Created a new part document.")]
-        [InlineData("Draw a circle in AutoCAD\ndraw_circle {\"center\":{\"x\":0,\"y\":0},\"radius\":5}", "draw_circle", "message: Created circle")]
-        public async Task ChatTurnRunsTheToolTheModelCallsAndReportsIt(string text, string tool, string reported)
+        [InlineData("Start a SolidWorks part\nensure_solidworks_session {}\nnew_part {}", "new_part", "message: Created a new part document.", false)]
+        [InlineData("Draw a circle in AutoCAD\ndraw_circle {\"center\":{\"x\":0,\"y\":0},\"radius\":5}", "draw_circle", "message: Created circle", false)]
+        [InlineData("Draw a circle in AutoCAD\ndraw_circle {\"center\":{\"x\":0,\"y\":0},\"radius\":5}", "draw_circle", "message: Created circle", true)]
+        public async Task ChatTurnRunsTheToolTheModelCallsAndReportsIt(string text, string tool, string reported, bool withImage)
         {
             SignInPaid("eve@example.com");
             AutoCADHost host = AutoCADHost.Start(AutoCADHost.DefaultPluginPath(), null);
             try
             {
-                LlmCommandResult result = await NewChat().ProcessAsync(text, "chat-1", "turn-1", "");
+                var images = withImage ? new[] { new LlmImageAttachment { ObjectKey = "data:image/png;base64,iVBORw0KGgo=", FileName = "plan.png", MimeType = "image/png", SizeBytes = 8 } } : null;
+                LlmCommandResult result = await NewChat().ProcessAsync(text, "chat-1", "turn-1", "", images);
                 Assert.StartsWith("Tool results:", result.Reply);
                 Assert.Contains(reported, result.Reply);
             }
@@ -110,6 +112,10 @@ namespace Calmelia.Velbelix.Tests
             var image = new LlmImageAttachment { ObjectKey = "data:image/png;base64,iVBORw0KGgo=", FileName = "plan.png", MimeType = "image/png", SizeBytes = 8 };
             LlmCommandResult result = await llm.ProcessAsync("What is on this plan?", "chat-2", "turn-1", "", new[] { image });
             Assert.Contains("plan.png (image/png, 8 bytes, inline, 8 bytes decoded)", result.Reply);
+            File.WriteAllText(ConfigPath, "{\"AuthBaseUrl\":\"" + server.BaseUrl + "\",\"UsePlatformVisionPreprocessor\":false,\"Models\":[{\"Id\":\"doubao-seed-2.0-pro\",\"ModelProfileId\":\"doubao\",\"SupportsVision\":true}]}");
+            result = await llm.ProcessAsync("What is on this plan?", "chat-3", "turn-1", "", new[] { image });
+            Assert.Contains("visionModel: doubao-seed-2.0-pro", result.Reply);
+            Assert.Contains("image seen, 8 bytes decoded", result.Reply);
         }
 
         [Fact]

@@ -189,7 +189,8 @@ namespace Calmelia.Velbelix.Backend
             }
             else
             {
-                string userText = Text(messages.LastOrDefault(m => Get(m, "role") == "user"));
+                var lastUser = messages.LastOrDefault(m => Get(m, "role") == "user");
+                string userText = Text(lastUser);
                 foreach (string line in userText.Split('\n').Select(l => l.Trim()))
                 {
                     string name = tools.FirstOrDefault(t => line.StartsWith(t, StringComparison.Ordinal) && line.Substring(t.Length).TrimStart().StartsWith("{", StringComparison.Ordinal));
@@ -203,6 +204,8 @@ namespace Calmelia.Velbelix.Backend
                 }
                 if (chunks.Count == 0)
                     reply.Append("You said: " + userText);
+                foreach (string url in Items(lastUser, "content").Select(p => Get(Dict(p, "image_url"), "url")).Where(u => u.Length > 0))
+                    reply.Append("\n- image seen, " + Convert.FromBase64String(url.Substring(url.IndexOf(',') + 1)).Length + " bytes decoded");
             }
             if (chunks.Count == 0)
                 chunks.AddRange(reply.ToString().Split('\n').Select((line, i) => Delta("content", (i == 0 ? "" : "\n") + line)));
