@@ -59,6 +59,7 @@ namespace Calmelia.Velbelix.Tests
             Expect("sketch_centerline", "{start:{x:20,y:-5},end:{x:20,y:30}}", "Sketch centerline created from (20, -5, 0) to (20, 30, 0).");
             Expect("sketch_arc", "{center:{x:30,y:10},start:{x:33,y:10},end:{x:30,y:13},direction:'ccw'}", "radius=3 mm, direction=counterclockwise.");
             Expect("sketch_polygon", "{center:{x:60,y:10},sides:6,radius:5}", "sides=6; radius=5 mm");
+            Expect("sketch_polygon", "{center:{x:60,y:30},sides:6,radius:5,inscribed:true}", "sideLength=5.774 mm; area=86.603 mm^2; perimeter=34.641 mm.");
             Expect("sketch_spline", "{points:[{x:0,y:30},{x:10,y:35},{x:20,y:30}]}", "Sketch spline created through 3 points");
             Expect("sketch_ellipse", "{center:{x:80,y:10},majorAxis:{length:10},minorAxis:5}", "majorAxis=10 mm; minorAxis=5 mm");
             Expect("sketch_text", "{text:'AB',position:{x:0,y:-10},alignment:'center'}", "text='AB'; height=document default; path=-; alignment=center.");
@@ -117,6 +118,7 @@ namespace Calmelia.Velbelix.Tests
         [InlineData("sketch_circle", "{center:{x:0,y:0}}", "Error: radius is required.")]
         [InlineData("hole_wizard_feature", "{type:'tap',size:'M6',fit:'tight'}", "Error: fit must be default, close, normal, or loose.")]
         [InlineData("sweep_profile_feature", "{profileName:'Sketch1'}", "Error: pathName is required.")]
+        [InlineData("rounded_polygon_feature", "{vertices:[{x:0,y:0},{x:20,y:0},{x:20,y:2},{x:0,y:2}],cornerRadius:1.5,depth:5}", "Error: cornerRadius is too large for the rounded polygon edge lengths.")]
         public void ReadersRefuseBadParameters(string tool, string json, string message)
         {
             Assert.Equal(message, Run(tool, json));
