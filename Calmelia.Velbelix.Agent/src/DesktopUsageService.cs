@@ -159,11 +159,11 @@ namespace Calmelia.Velbelix.Agent
 
         private static string ResolveLocalPath(string fileName)
         {
-            string appRoot = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, fileName);
+            string besideExecutablePath = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, fileName);
             // Prefers a file next to the executable and otherwise uses the working directory, even
             // when neither has the file.
-            return System.IO.File.Exists(appRoot)
-                ? appRoot
+            return System.IO.File.Exists(besideExecutablePath)
+                ? besideExecutablePath
                 : System.IO.Path.Combine(System.Environment.CurrentDirectory, fileName);
         }
     }
