@@ -906,10 +906,10 @@ namespace Calmelia.Velbelix.Agent
         /// </summary>
         private static int CompareSessionsForList(ChatSessionSummary left, ChatSessionSummary right)
         {
-            int pinned = ComparePinnedProjects(left, right);
-            if (pinned != 0)
+            int pinnedOrder = ComparePinnedProjects(left, right);
+            if (pinnedOrder != 0)
             {
-                return pinned;
+                return pinnedOrder;
             }
             return CompareSessionsByUpdatedAtDescending(left, right);
         }
