@@ -930,12 +930,7 @@ namespace Calmelia.Velbelix.Agent
             string leftValue = left == null ? string.Empty : left.ProjectPinnedAt;
             string rightValue = right == null ? string.Empty : right.ProjectPinnedAt;
             // Right is compared to left so the newer pin sorts first.
-            int result = string.Compare(rightValue, leftValue, StringComparison.Ordinal);
-            if (result != 0)
-            {
-                return result;
-            }
-            return 0;
+            return string.Compare(rightValue, leftValue, StringComparison.Ordinal);
         }
 
         private static int CompareSessionsByUpdatedAtDescending(ChatSessionSummary left, ChatSessionSummary right)

@@ -3377,8 +3377,7 @@ namespace Calmelia.Velbelix.Agent
                 }
             }
 
-            Dictionary<string, object> modelConfig = GetModelConfig(config, model);
-            return GetModelConfigBoolean(modelConfig, "SupportsVision", false);
+            return GetModelConfigBoolean(GetModelConfig(config, model), "SupportsVision", false);
         }
 
         private static bool IsServerBackedModel(Dictionary<string, object> config, string model)
