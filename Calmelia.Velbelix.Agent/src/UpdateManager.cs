@@ -195,7 +195,7 @@ internal sealed class UpdateManager : IDisposable {
             var installationIdHash = GetInstallationIdHash();
             var encodedChannel = Uri.EscapeDataString(channel);
             var encodedCurrent = Uri.EscapeDataString(ProductInfo.ProductVersion);
-            var encodedUpdater = Uri.EscapeDataString("1.0.0");
+            var encodedUpdater = Uri.EscapeDataString(ProductInfo.UpdaterVersion);
             var encodedOs = Uri.EscapeDataString(Environment.OSVersion.VersionString);
             var check = DeserializeDictionary(await GetJsonAsync(CheckPath + "?currentVersion=" + encodedCurrent + "&updaterVersion=" + encodedUpdater + "&channel=" + encodedChannel + "&architecture=x64&osVersion=" + encodedOs + "&installationIdHash=" + installationIdHash, 20000, cancellationToken));
             var returnedDecision = GetString(check, "decision");
