@@ -138,7 +138,7 @@ namespace Calmelia.Velbelix.Agent
             // The pattern call takes the centre as a radius and an angle from the sketch origin,
             // not as X/Y. A centre of (30, 40) mm gives a radius of 50 mm and an angle of about
             // 0.927 rad.
-            double radiusMilliseconds = Math.Sqrt((parameters.Center.X * parameters.Center.X) + (parameters.Center.Y * parameters.Center.Y));
+            double radiusMillimeters = Math.Sqrt((parameters.Center.X * parameters.Center.X) + (parameters.Center.Y * parameters.Center.Y));
             // Atan2 keeps the quadrant, so a centre of (-30, -40) gives about -2.214 rad rather
             // than the first-quadrant angle.
             double centerAngle = Math.Atan2(parameters.Center.Y, parameters.Center.X);
@@ -147,7 +147,7 @@ namespace Calmelia.Velbelix.Agent
             // end angle: 90 deg with Count 4 gives 30 deg steps.
             double stepAngle = DegreesToRadians(parameters.AngleDegrees / (parameters.EqualSpacing ? parameters.Count : parameters.Count - 1));
             bool created = sketchManager.CreateCircularSketchStepAndRepeat(
-                MmToMeters(radiusMilliseconds),
+                MmToMeters(radiusMillimeters),
                 centerAngle,
                 parameters.Count,
                 stepAngle,

@@ -334,7 +334,7 @@ namespace Calmelia.Velbelix.Agent
             var matchAllBodies = string.IsNullOrWhiteSpace(bodyName) ||
                                  string.Equals(bodyName, "*", StringComparison.OrdinalIgnoreCase);
             var globalFaceCount = 0;
-            var namedBodyFaceCount = 0;
+            var namedOwnerFaceCount = 0;
             foreach (var bodyValue in bodies)
             {
                 var body = bodyValue as Body2;
@@ -374,7 +374,7 @@ namespace Calmelia.Velbelix.Agent
                     {
                         // This counter runs on across bodies and is never reset per body, because
                         // a feature's faces can be spread over several bodies.
-                        candidateIndex = ++namedBodyFaceCount;
+                        candidateIndex = ++namedOwnerFaceCount;
                     }
                     else
                     {
@@ -873,8 +873,8 @@ namespace Calmelia.Velbelix.Agent
                 return false;
             }
 
-            var featureBody = SafeGetEdgeBody(edge);
-            if (featureBody != null && IsBodyNamed(featureBody, ownerName))
+            var edgeBody = SafeGetEdgeBody(edge);
+            if (edgeBody != null && IsBodyNamed(edgeBody, ownerName))
             {
                 return true;
             }

@@ -1014,13 +1014,13 @@ namespace Calmelia.Velbelix.Agent
             }
 
             doc.ClearSelection2(true);
-            string facePrefix;
+            string ownerName;
             int faceIndex;
-            if (TryParseFaceSelector(name, out facePrefix, out faceIndex) ||
-                TryParseIndexedSelectionName(name, "Face", out facePrefix, out faceIndex))
+            if (TryParseFaceSelector(name, out ownerName, out faceIndex) ||
+                TryParseIndexedSelectionName(name, "Face", out ownerName, out faceIndex))
             {
                 string indexedSelectedName;
-                if (TrySelectFaceByIndex(doc, facePrefix, faceIndex, false, 0, out indexedSelectedName) &&
+                if (TrySelectFaceByIndex(doc, ownerName, faceIndex, false, 0, out indexedSelectedName) &&
                     CurrentSelectionHasPlanarFace(doc))
                 {
                     selectedName = indexedSelectedName;
@@ -1034,7 +1034,7 @@ namespace Calmelia.Velbelix.Agent
         }
 
         /// <summary>
-        /// Selection marks are 1-based, so the loop runs from 1 up to and including count.
+        /// Selection indices are 1-based, so the loop runs from 1 up to and including count.
         /// </summary>
         private static bool CurrentSelectionHasPlanarFace(ModelDoc2 doc)
         {
@@ -1045,10 +1045,10 @@ namespace Calmelia.Velbelix.Agent
             }
 
             int count = GetSelectedObjectCount(selectionManager);
-            for (int mark = 1; mark <= count; mark++)
+            for (int index = 1; index <= count; index++)
             {
-                if (GetSelectedObjectType(selectionManager, mark) == (int)swSelectType_e.swSelFACES &&
-                    IsSelectedFacePlanar(selectionManager, mark))
+                if (GetSelectedObjectType(selectionManager, index) == (int)swSelectType_e.swSelFACES &&
+                    IsSelectedFacePlanar(selectionManager, index))
                 {
                     return true;
                 }
@@ -1073,14 +1073,14 @@ namespace Calmelia.Velbelix.Agent
             }
 
             int count = GetSelectedObjectCount(selectionManager);
-            for (int mark = 1; mark <= count; mark++)
+            for (int index = 1; index <= count; index++)
             {
-                int type = GetSelectedObjectType(selectionManager, mark);
+                int type = GetSelectedObjectType(selectionManager, index);
                 if (type == (int)swSelectType_e.swSelFACES)
                 {
-                    if (IsSelectedFacePlanar(selectionManager, mark))
+                    if (IsSelectedFacePlanar(selectionManager, index))
                     {
-                        selectedName = GetSelectionDisplayName(selectionManager, mark, "current selected planar face");
+                        selectedName = GetSelectionDisplayName(selectionManager, index, "current selected planar face");
                         return true;
                     }
                     continue;
@@ -1088,7 +1088,7 @@ namespace Calmelia.Velbelix.Agent
 
                 if (type == (int)swSelectType_e.swSelDATUMPLANES)
                 {
-                    selectedName = GetSelectionDisplayName(selectionManager, mark, "current selected reference plane");
+                    selectedName = GetSelectionDisplayName(selectionManager, index, "current selected reference plane");
                     return true;
                 }
             }

@@ -218,7 +218,7 @@ namespace Calmelia.Velbelix.Agent {
 
             try {
                 SketchSegment splineSegment = (SketchSegment)sketchManager.CreateSpline(
-                    BuildSplinePointData((IList<SolidWorksSketchPoint>)parameters.Points, parameters.Closed));
+                    BuildSplinePointData(parameters.Points, parameters.Closed));
                 if (splineSegment == null) {
                     throw new InvalidOperationException("SolidWorks failed to create the 3D spline path.");
                 }
@@ -292,18 +292,18 @@ namespace Calmelia.Velbelix.Agent {
                 throw new InvalidOperationException("Unable to access the active document feature manager.");
             }
 
-            // The display style is a bit set. Reverse only adds a second flag on top of the base
-            // flag, so the other option bits stay the same.
-            int displayStyle = 1 << 3;
+            // The first-constraint flags are a bit set. Reverse only adds a second flag on top of
+            // the base flag, so the other option bits stay the same.
+            int firstConstraint = 1 << 3;
             if (reverse) {
-                displayStyle |= 1 << 8;
+                firstConstraint |= 1 << 8;
             }
 
             // The offset is converted to meters, because the API works in meters while every
             // parameter here is in millimeters. The remaining reference arguments are zero, so
             // only the single selected source defines the plane.
             Feature referencePlaneFeature = featureManager.InsertRefPlane(
-                displayStyle,
+                firstConstraint,
                 MmToMeters(offsetDistanceMillimeters),
                 0,
                 0.0,
@@ -531,7 +531,7 @@ namespace Calmelia.Velbelix.Agent {
             if (parameters.Centered) {
                 width = Math.Abs(parameters.Corner2.X);
                 height = Math.Abs(parameters.Corner2.Y);
-                SolidWorksSketchPoint corner2PointMeters = new SolidWorksSketchPoint(
+                SolidWorksSketchPoint corner2PointMillimeters = new SolidWorksSketchPoint(
                     parameters.Corner1.X + width / 2.0,
                     parameters.Corner1.Y + height / 2.0,
                     parameters.Corner1.Z);
@@ -540,9 +540,9 @@ namespace Calmelia.Velbelix.Agent {
                     MmToMeters(parameters.Corner1.X),
                     MmToMeters(parameters.Corner1.Y),
                     MmToMeters(parameters.Corner1.Z),
-                    MmToMeters(corner2PointMeters.X),
-                    MmToMeters(corner2PointMeters.Y),
-                    MmToMeters(corner2PointMeters.Z));
+                    MmToMeters(corner2PointMillimeters.X),
+                    MmToMeters(corner2PointMillimeters.Y),
+                    MmToMeters(corner2PointMillimeters.Z));
             } else {
                 // In corner mode the extents are the absolute differences, so the corners may be
                 // given in any order.
