@@ -540,7 +540,7 @@ namespace Calmelia.Velbelix.Agent
                         (int)swSelectType_e.swSelFACES,
                         true,
                         0,
-                        0);
+                        (int)swSelectOption_e.swSelectOptionDefault);
                 }
                 catch (COMException)
                 {

@@ -878,7 +878,7 @@ namespace Calmelia.Velbelix.Agent
 
             try
             {
-                return doc.Extension.SelectByID2(name, selectionType, 0, 0, 0, append, mark, null, 0);
+                return doc.Extension.SelectByID2(name, selectionType, 0, 0, 0, append, mark, null, (int)swSelectOption_e.swSelectOptionDefault);
             }
             catch (COMException)
             {
@@ -915,7 +915,7 @@ namespace Calmelia.Velbelix.Agent
                     append,
                     mark,
                     null,
-                    0);
+                    (int)swSelectOption_e.swSelectOptionDefault);
             }
             catch (COMException)
             {
