@@ -49,8 +49,8 @@ namespace Calmelia.Velbelix.Agent
             {
                 // Each element must be a JSON object. A number or string here fails with its index
                 // in the message, for example "parameters.points[2] must be an object."
-                var data_i = raw[i] as Dictionary<string, object>;
-                if (data_i == null)
+                var pointObject = raw[i] as Dictionary<string, object>;
+                if (pointObject == null)
                 {
                     throw new ArgumentException(
                         "parameters." + key + "[" + i + "] must be an object.");
@@ -58,7 +58,7 @@ namespace Calmelia.Velbelix.Agent
 
                 // The indexed key, for example "points[2]", is passed down so a nested error can
                 // name the exact element.
-                points.Add(ReadPointFromObject(data_i, key + "[" + i + "]"));
+                points.Add(ReadPointFromObject(pointObject, key + "[" + i + "]"));
             }
             return points;
         }

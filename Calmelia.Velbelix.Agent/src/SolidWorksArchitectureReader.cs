@@ -276,15 +276,15 @@ namespace Calmelia.Velbelix.Agent
 
                 // The per-body mass array is read by position: index 3 is volume, 4 is surface
                 // area, 5 is mass. A shorter or failed read yields zeros rather than an exception.
-                var mp = SafeDoubleArray(() => body.GetMassProperties(1));
+                var massProperties = SafeDoubleArray(() => body.GetMassProperties(1));
                 var item = new SolidWorksBodyInfo
                 {
                     Name = SafeString(() => body.Name),
                     Type = SafeInt(() => body.GetType()),
                     Visible = SafeBool(() => body.Visible),
-                    MassKilograms = mp.Length > 5 ? mp[5] : 0,
-                    VolumeCubicMeters = mp.Length > 3 ? mp[3] : 0,
-                    SurfaceAreaSquareMeters = mp.Length > 4 ? mp[4] : 0,
+                    MassKilograms = massProperties.Length > 5 ? massProperties[5] : 0,
+                    VolumeCubicMeters = massProperties.Length > 3 ? massProperties[3] : 0,
+                    SurfaceAreaSquareMeters = massProperties.Length > 4 ? massProperties[4] : 0,
                     FaceCount = SafeInt(() => body.GetFaceCount())
                 };
 
@@ -433,18 +433,18 @@ namespace Calmelia.Velbelix.Agent
             // center (1.5,2,0) mm, size (3,4,0) mm and length 5 mm.
             var start = SafeObject(() => edge.GetStartVertex()) as Vertex;
             var end = SafeObject(() => edge.GetEndVertex()) as Vertex;
-            var a = start == null ? new double[0] : SafeDoubleArray(() => start.GetPoint());
-            var b = end == null ? new double[0] : SafeDoubleArray(() => end.GetPoint());
+            var startPoint = start == null ? new double[0] : SafeDoubleArray(() => start.GetPoint());
+            var endPoint = end == null ? new double[0] : SafeDoubleArray(() => end.GetPoint());
             // Edges with a missing vertex or a short point array keep whatever defaults the info
             // object starts with.
-            if (a.Length >= 3 && b.Length >= 3)
+            if (startPoint.Length >= 3 && endPoint.Length >= 3)
             {
-                var x1 = MetersToMillimeters(a[0]);
-                var y1 = MetersToMillimeters(a[1]);
-                var z1 = MetersToMillimeters(a[2]);
-                var x2 = MetersToMillimeters(b[0]);
-                var y2 = MetersToMillimeters(b[1]);
-                var z2 = MetersToMillimeters(b[2]);
+                var x1 = MetersToMillimeters(startPoint[0]);
+                var y1 = MetersToMillimeters(startPoint[1]);
+                var z1 = MetersToMillimeters(startPoint[2]);
+                var x2 = MetersToMillimeters(endPoint[0]);
+                var y2 = MetersToMillimeters(endPoint[1]);
+                var z2 = MetersToMillimeters(endPoint[2]);
                 edgeInfo.CenterXMillimeters = (x1 + x2) / 2.0;
                 edgeInfo.CenterYMillimeters = (y1 + y2) / 2.0;
                 edgeInfo.CenterZMillimeters = (z1 + z2) / 2.0;

@@ -84,9 +84,9 @@ namespace Calmelia.Velbelix.Agent
             }
         }
 
-        private static void AddCount(SolidWorksStepVerificationResult result, string name, bool expected, int expectedValue, int? actual)
+        private static void AddCount(SolidWorksStepVerificationResult result, string name, bool hasExpected, int expectedValue, int? actual)
         {
-            if (expected)
+            if (hasExpected)
             {
                 result.Checks.Add(new SolidWorksStepVerificationCheck
                 {
