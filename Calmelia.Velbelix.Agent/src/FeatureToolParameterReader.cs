@@ -14,7 +14,7 @@ namespace Calmelia.Velbelix.Agent {
             return new SolidWorksExtrudeFeatureParameters {
                 Operation = ParseOperation(ToolParameterReader.GetString(parameters, "operation")),
                 Target = ParseTarget(ToolParameterReader.GetString(parameters, "target")),
-                SketchName = ToolParameterReader.GetString(parameters, "sketchName", (string)null),
+                SketchName = ToolParameterReader.GetString(parameters, "sketchName", null),
                 EndCondition = ParseEndCondition(ToolParameterReader.GetString(parameters, "endCondition")),
                 DepthMillimeters = ToolParameterReader.GetDouble(parameters, "depth", 0),
                 HasDepth = HasValue(parameters, "depth"),
@@ -23,8 +23,8 @@ namespace Calmelia.Velbelix.Agent {
                 DraftAngleDegrees = ToolParameterReader.GetDouble(parameters, "draft", 0),
                 HasDraft = HasValue(parameters, "draft"),
                 ThinFeature = ReadThinFeature(parameters),
-                EndReferenceName = ToolParameterReader.GetString(parameters, "endReferenceName", (string)null),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                EndReferenceName = ToolParameterReader.GetString(parameters, "endReferenceName", null),
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -36,8 +36,8 @@ namespace Calmelia.Velbelix.Agent {
             return new SolidWorksRevolveFeatureParameters {
                 Operation = ParseRevolveOperation(ToolParameterReader.GetString(parameters, "operation")),
                 Target = ParseRevolveTarget(ToolParameterReader.GetString(parameters, "target")),
-                SketchName = ToolParameterReader.GetString(parameters, "sketchName", (string)null),
-                AxisName = ToolParameterReader.GetString(parameters, "axisName", (string)null),
+                SketchName = ToolParameterReader.GetString(parameters, "sketchName", null),
+                AxisName = ToolParameterReader.GetString(parameters, "axisName", null),
                 AxisType = ParseRevolveAxisType(ToolParameterReader.GetString(parameters, "axisType", "auto")),
                 Direction = ParseRevolveDirection(ToolParameterReader.GetString(parameters, "direction", "one_direction")),
                 AngleDegrees = ToolParameterReader.GetDouble(parameters, "angle", 360),
@@ -46,7 +46,7 @@ namespace Calmelia.Velbelix.Agent {
                 Reverse = ToolParameterReader.GetBoolean(parameters, "reverse", false),
                 Merge = ToolParameterReader.GetBoolean(parameters, "merge", true),
                 ThinFeature = ReadThinFeature(parameters),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -59,7 +59,7 @@ namespace Calmelia.Velbelix.Agent {
                 Operation = ParseSweepOperation(ToolParameterReader.GetString(parameters, "operation", "boss")),
                 PathName = ToolParameterReader.GetString(parameters, "pathName"),
                 CircularProfileDiameterMillimeters = ToolParameterReader.GetDouble(parameters, "circularProfileDiameter"),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -74,7 +74,7 @@ namespace Calmelia.Velbelix.Agent {
                 PathName = ToolParameterReader.GetString(parameters, "pathName"),
                 GuideCurveNames = HasValue(parameters, "guideCurveNames") ? ToolParameterReader.GetRequiredStringArray(parameters, "guideCurveNames") : new string[0],
                 Merge = ToolParameterReader.GetBoolean(parameters, "merge", true),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -92,7 +92,7 @@ namespace Calmelia.Velbelix.Agent {
                 Knit = ToolParameterReader.GetBoolean(parameters, "knit", false),
                 PropagateVisualProperties = ToolParameterReader.GetBoolean(parameters, "propagateVisualProperties", true),
                 Scope = ParseMirrorFeatureScope(ToolParameterReader.GetString(parameters, "scope", "all_bodies")),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -109,7 +109,7 @@ namespace Calmelia.Velbelix.Agent {
                 VarySketch = ToolParameterReader.GetBoolean(parameters, "varySketch", false),
                 PropagateVisualProperties = ToolParameterReader.GetBoolean(parameters, "propagateVisualProperties", true),
                 Scope = ParsePatternFeatureScope(ToolParameterReader.GetString(parameters, "scope", "all_bodies")),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -124,7 +124,7 @@ namespace Calmelia.Velbelix.Agent {
                 Standard = ParseHoleWizardStandard(ToolParameterReader.GetString(parameters, "standard", "auto")),
                 StandardIndex = ToolParameterReader.GetInteger(parameters, "standardIndex", 0),
                 HasStandardIndex = HasValue(parameters, "standardIndex"),
-                FastenerType = ToolParameterReader.GetString(parameters, "fastenerType", (string)null),
+                FastenerType = ToolParameterReader.GetString(parameters, "fastenerType", null),
                 FastenerTypeIndex = ToolParameterReader.GetInteger(parameters, "fastenerTypeIndex", 0),
                 HasFastenerTypeIndex = HasValue(parameters, "fastenerTypeIndex"),
                 Size = ToolParameterReader.GetString(parameters, "size"),
@@ -139,9 +139,9 @@ namespace Calmelia.Velbelix.Agent {
                 DrillAngleDegrees = ToolParameterReader.GetDouble(parameters, "drillAngle", 0),
                 HasDrillAngle = HasValue(parameters, "drillAngle"),
                 Reverse = ToolParameterReader.GetBoolean(parameters, "reverse", false),
-                TargetName = ToolParameterReader.GetString(parameters, "targetName", (string)null),
+                TargetName = ToolParameterReader.GetString(parameters, "targetName", null),
                 TargetPoint = SketchToolParameterReader.ReadOptionalPoint(parameters, "targetPoint", null),
-                EndReferenceName = ToolParameterReader.GetString(parameters, "endReferenceName", (string)null),
+                EndReferenceName = ToolParameterReader.GetString(parameters, "endReferenceName", null),
                 OffsetDistanceMillimeters = ToolParameterReader.GetDouble(parameters, "offsetDistance", 0),
                 HasOffsetDistance = HasValue(parameters, "offsetDistance"),
                 Countersink = ReadHoleWizardCountersink(parameters),
@@ -151,8 +151,8 @@ namespace Calmelia.Velbelix.Agent {
                 Locations = ReadHoleWizardLocations(parameters),
                 RawValues = ReadHoleWizardRawValues(parameters),
                 HasRawValues = HasValue(parameters, "rawValues"),
-                ThreadClass = ToolParameterReader.GetString(parameters, "threadClass", (string)null),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                ThreadClass = ToolParameterReader.GetString(parameters, "threadClass", null),
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -166,7 +166,7 @@ namespace Calmelia.Velbelix.Agent {
                 RadiusMillimeters = ToolParameterReader.GetDouble(parameters, "radius"),
                 TangentPropagation = ToolParameterReader.GetBoolean(parameters, "tangentPropagation", true),
                 KeepFeatures = ToolParameterReader.GetBoolean(parameters, "keepFeatures", true),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -187,7 +187,7 @@ namespace Calmelia.Velbelix.Agent {
                 FlipDirection = ToolParameterReader.GetBoolean(parameters, "flipDirection", false),
                 TangentPropagation = ToolParameterReader.GetBoolean(parameters, "tangentPropagation", true),
                 KeepFeatures = ToolParameterReader.GetBoolean(parameters, "keepFeatures", false),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -208,7 +208,7 @@ namespace Calmelia.Velbelix.Agent {
                 BacklashMillimeters = ToolParameterReader.GetDouble(parameters, "backlash", 0),
                 ProfileShiftCoefficient = ToolParameterReader.GetDouble(parameters, "profileShift", 0),
                 TargetName = ToolParameterReader.GetString(parameters, "targetName", "front"),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -234,7 +234,7 @@ namespace Calmelia.Velbelix.Agent {
                 RotationDegrees = ToolParameterReader.GetDouble(parameters, "rotation", 0),
                 Merge = ToolParameterReader.GetBoolean(parameters, "merge", false),
                 TargetName = ToolParameterReader.GetString(parameters, "targetName", "front"),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -253,7 +253,7 @@ namespace Calmelia.Velbelix.Agent {
                 ArcSegments = ToolParameterReader.GetInteger(parameters, "arcSegments", 8),
                 Merge = ToolParameterReader.GetBoolean(parameters, "merge", false),
                 TargetName = ToolParameterReader.GetString(parameters, "targetName", "front"),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
         }
 
@@ -265,7 +265,7 @@ namespace Calmelia.Velbelix.Agent {
                 HasDepth = HasValue(parameters, "depth"),
                 Reverse = ToolParameterReader.GetBoolean(parameters, "reverse", false),
                 TargetName = ToolParameterReader.GetString(parameters, "targetName", "front"),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
             // At least three vertices are requested from the point-list reader, the minimum for a
             // polygon; vertices are appended after construction into the collection the definition
@@ -285,7 +285,7 @@ namespace Calmelia.Velbelix.Agent {
                 Reverse = ToolParameterReader.GetBoolean(parameters, "reverse", false),
                 Merge = ToolParameterReader.GetBoolean(parameters, "merge", true),
                 TargetName = ToolParameterReader.GetString(parameters, "targetName", "front"),
-                FeatureName = ToolParameterReader.GetString(parameters, "featureName", (string)null)
+                FeatureName = ToolParameterReader.GetString(parameters, "featureName", null)
             };
             // Same three-vertex minimum as the cutout polygon.
             foreach (var item in SketchToolParameterReader.ReadPointList(parameters, "vertices", 3))
