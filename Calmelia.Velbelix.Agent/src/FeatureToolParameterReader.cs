@@ -199,8 +199,8 @@ namespace Calmelia.Velbelix.Agent {
             return new SolidWorksInvoluteSpurGearFeatureParameters {
                 Teeth = ToolParameterReader.GetInteger(parameters, "teeth"),
                 ModuleMillimeters = ToolParameterReader.GetDouble(parameters, "module"),
-                FaceWidthMillimeters = ToolParameterReader.GetDouble(parameters, "faceWidth", 10),
-                PressureAngleDegrees = ToolParameterReader.GetDouble(parameters, "pressureAngle", 20),
+                FaceWidthMillimeters = ToolParameterReader.GetDouble(parameters, "faceWidth", InvoluteSpurGearGeometry.DefaultFaceWidthMillimeters),
+                PressureAngleDegrees = ToolParameterReader.GetDouble(parameters, "pressureAngle", InvoluteSpurGearGeometry.DefaultPressureAngleDegrees),
                 BoreDiameterMillimeters = ToolParameterReader.GetDouble(parameters, "boreDiameter", 0),
                 HasBoreDiameter = HasValue(parameters, "boreDiameter"),
                 Center = SketchToolParameterReader.ReadOptionalPoint(parameters, "center", new SolidWorksSketchPoint()),

@@ -12,8 +12,8 @@ namespace Calmelia.Velbelix.Agent
         public SolidWorksInvoluteSpurGearFeatureParameters()
         {
             Center = new SolidWorksSketchPoint();
-            FaceWidthMillimeters = 10.0;
-            PressureAngleDegrees = 20.0;
+            FaceWidthMillimeters = InvoluteSpurGearGeometry.DefaultFaceWidthMillimeters;
+            PressureAngleDegrees = InvoluteSpurGearGeometry.DefaultPressureAngleDegrees;
             TargetName = "front";
         }
 
