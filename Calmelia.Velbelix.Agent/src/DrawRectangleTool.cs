@@ -26,7 +26,7 @@ namespace Calmelia.Velbelix.Agent
         public override AgentResult Execute(System.Collections.Generic.Dictionary<string, object> parameters)
         {
             // Either diagonal pair works; for example corners (0,0) and (10,5) give the same
-            // rectangle as (10,0) and (0,5) would not, since those are not the pair passed.
+            // rectangle as (10,0) and (0,5).
             var result = Controller.DrawRectangle(
                 ReadPoint(parameters, "firstCorner"),
                 ReadPoint(parameters, "oppositeCorner"),
