@@ -205,7 +205,7 @@ namespace Calmelia.Velbelix.Backend
                 if (chunks.Count == 0)
                     reply.Append("You said: " + userText);
                 foreach (string url in Items(lastUser, "content").Select(p => Get(Dict(p, "image_url"), "url")).Where(u => u.Length > 0))
-                    reply.Append("\n- image seen, " + Convert.FromBase64String(url.Substring(url.IndexOf(',') + 1)).Length + " bytes decoded");
+                    reply.Append("\n- image seen, " + DecodedLength(url) + " bytes decoded");
             }
             if (chunks.Count == 0)
                 chunks.AddRange(reply.ToString().Split('\n').Select((line, i) => Delta("content", (i == 0 ? "" : "\n") + line)));
@@ -235,7 +235,7 @@ namespace Calmelia.Velbelix.Backend
             foreach (var image in images)
             {
                 string dataUrl = Get(image, "dataUrl");
-                string source = dataUrl.Length > 0 ? "inline, " + Convert.FromBase64String(dataUrl.Substring(dataUrl.IndexOf(',') + 1)).Length + " bytes decoded" : "object " + Get(image, "objectKey");
+                string source = dataUrl.Length > 0 ? "inline, " + DecodedLength(dataUrl) + " bytes decoded" : "object " + Get(image, "objectKey");
                 description.Append("\n- " + Get(image, "fileName") + " (" + Get(image, "mimeType") + ", " + Get(image, "sizeBytes") + " bytes, " + source + ")");
             }
             string model = models.OfType<Dictionary<string, object>>().Where(m => true.Equals(m["supportsVision"])).Select(m => Get(m, "id")).FirstOrDefault();
@@ -346,6 +346,11 @@ namespace Calmelia.Velbelix.Backend
             object content = message == null || !message.ContainsKey("content") ? null : message["content"];
             var parts = content as object[];
             return parts == null ? Convert.ToString(content) ?? "" : string.Join("\n", parts.Select(p => Get(p as Dictionary<string, object>, "text")));
+        }
+
+        private static int DecodedLength(string dataUrl)
+        {
+            return Convert.FromBase64String(dataUrl.Substring(dataUrl.IndexOf(',') + 1)).Length;
         }
 
         private static object[] Items(Dictionary<string, object> values, string key)
