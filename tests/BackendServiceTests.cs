@@ -23,6 +23,7 @@ namespace Calmelia.Velbelix.Tests
         private static readonly string ConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "llm.config.local.json");
         private readonly BackendServer server;
         private readonly DesktopAuthService auth = new DesktopAuthService();
+        private static readonly LlmImageAttachment PlanImage = new LlmImageAttachment { ObjectKey = "data:image/png;base64,iVBORw0KGgo=", FileName = "plan.png", MimeType = "image/png", SizeBytes = 8 };
 
         public BackendServiceTests()
         {
@@ -88,7 +89,7 @@ namespace Calmelia.Velbelix.Tests
             AutoCADHost host = AutoCADHost.Start(AutoCADHost.DefaultPluginPath(), null);
             try
             {
-                var images = withImage ? new[] { new LlmImageAttachment { ObjectKey = "data:image/png;base64,iVBORw0KGgo=", FileName = "plan.png", MimeType = "image/png", SizeBytes = 8 } } : null;
+                var images = withImage ? new[] { PlanImage } : null;
                 LlmCommandResult result = await NewChat().ProcessAsync(text, "chat-1", "turn-1", "", images);
                 Assert.StartsWith("Tool results:", result.Reply);
                 Assert.Contains(reported, result.Reply);
@@ -109,11 +110,10 @@ namespace Calmelia.Velbelix.Tests
             llm.ModelRequestStarted += llm.CancelCurrentOperation;
             await Assert.ThrowsAsync<OperationCanceledException>(() => llm.ProcessAsync("Hello"));
             llm.ModelRequestStarted -= llm.CancelCurrentOperation;
-            var image = new LlmImageAttachment { ObjectKey = "data:image/png;base64,iVBORw0KGgo=", FileName = "plan.png", MimeType = "image/png", SizeBytes = 8 };
-            LlmCommandResult result = await llm.ProcessAsync("What is on this plan?", "chat-2", "turn-1", "", new[] { image });
+            LlmCommandResult result = await llm.ProcessAsync("What is on this plan?", "chat-2", "turn-1", "", new[] { PlanImage });
             Assert.Contains("plan.png (image/png, 8 bytes, inline, 8 bytes decoded)", result.Reply);
             File.WriteAllText(ConfigPath, "{\"AuthBaseUrl\":\"" + server.BaseUrl + "\",\"UsePlatformVisionPreprocessor\":false,\"Models\":[{\"Id\":\"doubao-seed-2.0-pro\",\"ModelProfileId\":\"doubao\",\"SupportsVision\":true}]}");
-            result = await llm.ProcessAsync("What is on this plan?", "chat-3", "turn-1", "", new[] { image });
+            result = await llm.ProcessAsync("What is on this plan?", "chat-3", "turn-1", "", new[] { PlanImage });
             Assert.Contains("visionModel: doubao-seed-2.0-pro", result.Reply);
             Assert.Contains("image seen, 8 bytes decoded", result.Reply);
         }
